@@ -289,7 +289,7 @@ namespace PerformanceBreakRecorder
                 long workingSetBytes = 0;
                 // Holds the process's private memory size; if the read fails or gives 0, the
                 // private_memory_mb key is left out.
-                try { workingSetBytes = Process.GetCurrentProcess().PrivateMemorySize64; } catch { }
+                try { using (var process = Process.GetCurrentProcess()) workingSetBytes = process.PrivateMemorySize64; } catch { }
 
                 var metadata = new System.Collections.Generic.Dictionary<string, string>
                 {
