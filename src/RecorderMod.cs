@@ -286,10 +286,10 @@ namespace PerformanceBreakRecorder
                     else if (speed == TimeSpeed.Ultrafast) targetTps = 900f;
                 }
 
-                long workingSetBytes = 0;
+                long privateMemoryBytes = 0;
                 // Holds the process's private memory size; if the read fails or gives 0, the
                 // private_memory_mb key is left out.
-                try { using (var process = Process.GetCurrentProcess()) workingSetBytes = process.PrivateMemorySize64; } catch { }
+                try { using (var process = Process.GetCurrentProcess()) privateMemoryBytes = process.PrivateMemorySize64; } catch { }
 
                 var metadata = new System.Collections.Generic.Dictionary<string, string>
                 {
@@ -298,9 +298,9 @@ namespace PerformanceBreakRecorder
                     { "target_tps", targetTps.ToString("F0") },
                     { "heap_memory_mb", (currentMemory / 1024 / 1024).ToString() }
                 };
-                if (workingSetBytes > 0)
+                if (privateMemoryBytes > 0)
                 {
-                    metadata["private_memory_mb"] = (workingSetBytes / 1024 / 1024).ToString();
+                    metadata["private_memory_mb"] = (privateMemoryBytes / 1024 / 1024).ToString();
                 }
 
                 RobustLogger.Log("performance_pulse", $"FPS: {realFps:F1} | TPS: {realTps:F1}", metadata);
