@@ -9,6 +9,7 @@
  */
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Verse;
 using UnityEngine;
@@ -130,7 +131,7 @@ namespace PerformanceBreakRecorder
             // while a 16 ms one logs duration_ms 16.
             if (ms > 15) // Threshold of 15ms prevents noise
             {
-                var metadata = new System.Collections.Generic.Dictionary<string, string>
+                var metadata = new Dictionary<string, string>
                 {
                     { "duration_ms", ms.ToString() },
                     { "start", start.ToString() },
@@ -160,7 +161,7 @@ namespace PerformanceBreakRecorder
                 // Each pawn gets one list, keyed by thingIDNumber.
                 if (!_pawnJobStartTimes.TryGetValue(pawnId, out var timestamps))
                 {
-                    timestamps = new System.Collections.Generic.List<float>();
+                    timestamps = new List<float>();
                     _pawnJobStartTimes[pawnId] = timestamps;
                 }
 
@@ -174,7 +175,7 @@ namespace PerformanceBreakRecorder
                 {
                     // A ninth start within one second triggers this; e.g. starts at 0.0, 0.1 … 0.8
                     // s give a count of 9.
-                    var metadata = new System.Collections.Generic.Dictionary<string, string>
+                    var metadata = new Dictionary<string, string>
                     {
                         { "pawn", pawn.Name != null ? pawn.Name.ToStringShort : $"Pawn {pawnId}" },
                         { "job_def", newJob.def.defName },
@@ -191,8 +192,8 @@ namespace PerformanceBreakRecorder
         /// Per-pawn job start times, keyed by thingIDNumber; after each update a list holds only
         /// the last second of starts.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<float>> _pawnJobStartTimes = 
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<float>>();
+        private static readonly Dictionary<int, List<float>> _pawnJobStartTimes = 
+            new Dictionary<int, List<float>>();
     }
 
     /// <summary>
@@ -214,7 +215,7 @@ namespace PerformanceBreakRecorder
             _ticksCount = 0;
             // The tick baseline is 0 when no game is running.
             _lastTicksGame = Current.ProgramState == ProgramState.Playing && Find.TickManager != null ? Find.TickManager.TicksGame : 0;
-            _lastMemory = System.GC.GetTotalMemory(false);
+            _lastMemory = GC.GetTotalMemory(false);
         }
 
         private void Update()
@@ -227,7 +228,7 @@ namespace PerformanceBreakRecorder
             // e.g. 0.25 logs duration_ms 250.
             if (delta > 0.1f)
             {
-                var metadata = new System.Collections.Generic.Dictionary<string, string>
+                var metadata = new Dictionary<string, string>
                 {
                     { "duration_ms", (delta * 1000f).ToString("F0") },
                     { "pawn_count", (Current.ProgramState == ProgramState.Playing && Find.CurrentMap != null) ? Find.CurrentMap.mapPawns.AllPawnsCount.ToString() : "0" }
@@ -236,12 +237,12 @@ namespace PerformanceBreakRecorder
             }
 
             // 2. Check for GC spikes (significant memory drop)
-            long currentMemory = System.GC.GetTotalMemory(false);
+            long currentMemory = GC.GetTotalMemory(false);
             // A drop of more than 10 MB since the previous frame counts, e.g. 300 MB to 280 MB
             // logs memory_freed 20 MB; integer division floors the MB figure.
             if (currentMemory < _lastMemory - 10 * 1024 * 1024) // 10MB drops
             {
-                var metadata = new System.Collections.Generic.Dictionary<string, string>
+                var metadata = new Dictionary<string, string>
                 {
                     { "memory_freed", ((_lastMemory - currentMemory) / 1024 / 1024).ToString() + " MB" },
                     { "frame_time_ms", (delta * 1000f).ToString("F0") }
@@ -291,7 +292,7 @@ namespace PerformanceBreakRecorder
                 // private_memory_mb key is left out.
                 try { using (var process = Process.GetCurrentProcess()) privateMemoryBytes = process.PrivateMemorySize64; } catch { }
 
-                var metadata = new System.Collections.Generic.Dictionary<string, string>
+                var metadata = new Dictionary<string, string>
                 {
                     { "fps", realFps.ToString("F1") },
                     { "tps", realTps.ToString("F1") },
